@@ -208,7 +208,7 @@ namespace IDPrimeClient
           var certificates = certFound.Select(cert => new Cert()
           {
             Subject = GetCN(cert.Subject),
-            Issuer = cert.Subject.Substring(3),
+            Issuer = cert.Issuer.Substring(3),
             NotAfter = cert.NotAfter.ToShortDateString(),
             NotBefore = cert.NotBefore.ToShortDateString(),
             Certificate = cert
