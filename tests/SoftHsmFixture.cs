@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using Cryptware.NCryptoki;
-using IxraVik.NCryptoki.Helpers;
 using Net.Pkcs11Interop.HighLevelAPI;
 
 namespace IxraVik.NCryptoki.Helpers.Tests
