@@ -48,6 +48,8 @@ namespace IDPrimeClient
 
       if (key != null)
       {
+        // Only the key's existence is needed, so its handle is released before the checks below.
+        key.Close();
         if (!IsUserAdministrator())
         {
           MessageBox.Show(this, "For Gemalto smart cards to work properly you need to make a small change in your system. If you want to do this, you need to run this tool in administrator mode.", "Registry correction", MessageBoxButton.OK, MessageBoxImage.Question);
@@ -152,6 +154,10 @@ namespace IDPrimeClient
         var slotWithModel = (SlotWithModel)Cards.SelectedItem;
         if (slotWithModel != null && slotWithModel.Slot != null && slotWithModel.Slot.Token != null)
         {
+          if (session != null && session.IsOpen)
+          {
+            session.Close();
+          }
           session = slotWithModel.Slot.Token.OpenSession();
         }
         // The event arguments are passed as null; RefreshCertificatesButton_Click reads neither.

@@ -56,15 +56,22 @@ namespace IDPrimeClient
             if (ret == 0xa0)
             {
               Session newSession = session.Token.OpenSession();
-              // Records that the admin session is already logged out, so the finally below skips a
-              // second Logout.
-              loggedIn = true;
-              session.Logout();
-              int ret1 = newSession.Login(1, NewPin.Password);
-              if (ret1 == 0)
+              try
               {
-                newSession.Logout();
-                ret = 0;
+                // Records that the admin session is already logged out, so the outer finally skips
+                // a second Logout.
+                loggedIn = true;
+                session.Logout();
+                int ret1 = newSession.Login(1, NewPin.Password);
+                if (ret1 == 0)
+                {
+                  newSession.Logout();
+                  ret = 0;
+                }
+              }
+              finally
+              {
+                newSession.Close();
               }
             }
             Pkcs11Exception.CheckResult(ret);
