@@ -32,7 +32,7 @@ namespace IDPrimeClient
       // must change together.
       _cryptoki = CryptokiHelpers.GetCryptoki("IDPrimePKCS11.dll");
       GetUsableSlots();
-      ÇheckRegistry();
+      CheckRegistry();
       // Assigned last, so Instance stays null while the slot scan and registry check run.
       Instance = this;
       VersionLabel.Text = "ver.: " + Assembly.GetExecutingAssembly().GetName().Version;
@@ -42,7 +42,7 @@ namespace IDPrimeClient
     /// Offers to delete one smart card entry under the HKLM Calais key. Writing there needs
     /// administrator rights, so other users only get a notice.
     /// </summary>
-    private void ÇheckRegistry()
+    private void CheckRegistry()
     {
       var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography\Calais\SmartCards\ActivIdentity ActivClient (JavaCard #1)");
 
