@@ -7,7 +7,7 @@ using IxraVik.NCryptoki.Helpers;
 namespace IDPrimeClient
 {
   /// <summary>
-  /// Interaction logic for UblockPin.xaml
+  /// Interaction logic for UnblockPin.xaml
   /// </summary>
   public partial class UnblockPin : Window
   {
