@@ -18,7 +18,6 @@ namespace IDPrimeClient
       Owner = parent;
       InitializeComponent();
       _slot = slot;
-      InitializeComponent();
       PukPin.Focus();
     }
 
