@@ -44,7 +44,7 @@ namespace IDPrimeClient
           }
           // Each character becomes one ASCII byte; characters outside ASCII turn into '?'.
           var adminPin = Encoding.ASCII.GetBytes(pukPin);
-          bool loggedIn = false;
+          bool loggedOut = false;
           // User type 0 is the PKCS#11 security officer, which InitPIN requires.
           Pkcs11Exception.CheckResult(session.Login(0, adminPin));
           try
@@ -59,10 +59,10 @@ namespace IDPrimeClient
               {
                 // Records that the admin session is already logged out, so the outer finally skips
                 // a second Logout.
-                loggedIn = true;
+                loggedOut = true;
                 session.Logout();
-                int ret1 = newSession.Login(1, NewPin.Password);
-                if (ret1 == 0)
+                int loginResult = newSession.Login(1, NewPin.Password);
+                if (loginResult == 0)
                 {
                   newSession.Logout();
                   ret = 0;
@@ -79,7 +79,7 @@ namespace IDPrimeClient
           }
           finally
           {
-            if (!loggedIn)
+            if (!loggedOut)
             {
               session.Logout();
             }
