@@ -60,7 +60,7 @@ namespace IDPrimeClient
         {
           // DeleteSubKey removes only a key without subkeys; the path must match the one opened
           // above.
-          Registry.LocalMachine.DeleteSubKey((@"SOFTWARE\Microsoft\Cryptography\Calais\SmartCards\ActivIdentity ActivClient (JavaCard #1)"));
+          Registry.LocalMachine.DeleteSubKey(@"SOFTWARE\Microsoft\Cryptography\Calais\SmartCards\ActivIdentity ActivClient (JavaCard #1)");
         }
       }
     }
@@ -245,17 +245,16 @@ namespace IDPrimeClient
     /// O=Example" gives "Test User". The prefix match is case-sensitive, a comma inside a quoted
     /// value also splits, and no CN gives "".
     /// </summary>
-    private string GetCN(string p)
+    private string GetCN(string distinguishedName)
     {
-      var properties = p;
-      foreach (var token in properties.Split(new[] { ',', '+' }))
+      foreach (var token in distinguishedName.Split(new[] { ',', '+' }))
       {
         if (!string.IsNullOrEmpty(token))
         {
-          var token1 = token.Trim();
-          if (token1.StartsWith("CN="))
+          var trimmedToken = token.Trim();
+          if (trimmedToken.StartsWith("CN="))
           {
-            return token1.Substring(3).Trim();
+            return trimmedToken.Substring(3).Trim();
           }
         }
 
